@@ -1,0 +1,52 @@
+using System.Reflection;
+using Brabevik.FunFlows.Definitions;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Brabevik.FunFlows.Utils.JsonConverters;
+
+
+public class BindInputCmdsConverter : JsonConverter
+{
+
+	public override bool CanConvert(Type objectType)
+	{
+		return typeof(ICmdBindFunInput) == objectType;
+	}
+
+
+	/// <summary>
+	/// A JSON object without CmdKind yields null instead of a command.
+	/// </summary>
+	public override object? ReadJson(JsonReader reader, Type objectType, object? existingValue, JsonSerializer serializer)
+	{
+		var obj = JToken.ReadFrom(reader);
+		var cmdKind = obj.SelectToken(nameof(ICmdBindFunInput.CmdKind));
+		if (cmdKind == null)
+		{
+			return null;
+		}
+		// The CmdKind string picks the concrete CLR type to build.
+		var concreteCmdType = CmdBindInputKinds.ResolveBindInputCmdClrType((string)cmdKind);
+		
+		return this.DeserializeCmd(obj, concreteCmdType);
+	}
+
+	private ICmdBindFunInput? DeserializeCmd(JToken json, Type type)
+	{
+		// Finds the parameterless generic JToken.ToObject<T>() by reflection and closes it over
+		// the resolved type.
+		var toobjectMethod = typeof(JToken).GetMethods(BindingFlags.Instance | BindingFlags.Public).Where(m => m.Name == nameof(JToken.ToObject) && m.GetParameters().Length == 0 && m.IsGenericMethod).FirstOrDefault()?.MakeGenericMethod(type);
+		return (ICmdBindFunInput?)toobjectMethod?.Invoke(json, null);
+	}
+
+	public override void WriteJson(JsonWriter writer, object? value, JsonSerializer serializer)
+	{
+		var obj = value as ICmdBindFunInput;
+		// Serializes with the concrete type for its CmdKind so that type's own members are
+		// written.
+		var type = CmdBindInputKinds.ResolveBindInputCmdClrType(obj.CmdKind);
+		
+		serializer.Serialize(writer, obj, type);
+	}
+}
