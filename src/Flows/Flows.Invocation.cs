@@ -23,6 +23,15 @@ namespace Brabevik.FunFlows.Flows
         }
         public virtual async Task<FSharpResult<FlowInvocationRecord, IFlowRunError>> BeginCoreAsync(IServiceProvider sp, IFlowInstanceRepo storage, FlowDefinition definition, FlowInstance instance)
         {            
+            // A new instance starts at the definition's entry step.
+            if(instance.ExecutionStatus == FlowStatus.Pending){
+                var entry = definition.Funs.FirstOrDefault(d => d.FunIdentifier == definition.EntryId);
+                if(entry == null){
+                    return FSharpResultFactory.ToErrResult<FlowInvocationRecord, IFlowRunError>(new FlowErr_NoEntry(instance.Id));
+                }
+                instance.PushPending(entry, false);
+                instance.ExecutionStatus = FlowStatus.Running;
+            }
             await this.ResetupBlockedAsync(sp, definition, instance);
             return await this.ResumeCoreAsync(sp, storage, definition, instance);
         }

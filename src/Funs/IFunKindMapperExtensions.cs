@@ -8,7 +8,7 @@ public static class IFunKindMapperExtensions
 	/// <summary>
 	/// The default kind is the full type name, for example "Ns.MyFun".
 	/// </summary>
-	public static string GetDefaultFunTypeName(Type funClrType)
+	public static string GetDefaultFunTypeName(this Type funClrType)
 	{
 		return funClrType.FullName!;
 	}
