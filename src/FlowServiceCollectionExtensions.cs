@@ -45,8 +45,8 @@ public static class FlowServiceCollectionExtensions
 	public static FunFlowOptionBuilder AddFunFlowServicesWithMemoryCachedFunResolver(this IServiceCollection services)
 	{
 		// The cached resolver is registered under its own interface too, so it can be injected
-		// directly.
-		services.AddSingleton<IMemoryCachedFunResolver, MemoryCachedFunResolver>();
+		// directly: both interfaces give the one object the flows use.
+		services.AddSingleton<IMemoryCachedFunResolver>(sp => (IMemoryCachedFunResolver)sp.GetRequiredService<IFunResolver>());
 		return AddFunFlowServices<MemoryCachedFunResolver>(services);
 	}
 }
