@@ -118,6 +118,10 @@ namespace Brabevik.FunFlows.Flows
 
         public virtual async Task<FSharpResult<FlowInvocationRecord, IFlowRunError>> SignalCoreAsync(IServiceProvider sp, IFlowInstanceRepo storage, FlowDefinition definition, FlowInstance instance, string signalName, JToken signalValue)
         {
+            // A finished instance waits for nothing, so it answers as ResumeCoreAsync does.
+            if(instance.ExecutionStatus == FlowStatus.Succeeded || instance.ExecutionStatus == FlowStatus.Faulted ){
+                return FSharpResult<FlowInvocationRecord, IFlowRunError>.NewError(new FlowErr_AlreadyCompleted(instance.Id, instance.ExecutionStatus)) ;
+            }
             // A signal is accepted only when a blocking step waits for that exact name; otherwise
             // the error lists the distinct signal names the instance is waiting for.
             if(!instance.IsWaitForSignal(signalName, definition, out var fun )){

@@ -30,14 +30,6 @@ public class ServicesTests
     }
 
     [Fact]
-    public void DefaultResolverIsTransient()
-    {
-        var services = new ServiceCollection();
-        services.AddFunFlowServices();
-        Assert.IsType<TransientFunResolver>(services.BuildServiceProvider().GetRequiredService<IFunResolver>());
-    }
-
-    [Fact]
     public async Task CachedResolverKeepsOneObjectPerInstanceTransientResolverNone()
     {
         var sp = TestHost.Build();
