@@ -156,6 +156,7 @@ namespace Brabevik.FunFlows.Flows
                         this._logger.LogInformation("【流程成功】流程(名称={defName},定义={defId})；实例={instId}", definition.DisplayName, definition.Id, instance.Id);
 
                         instance.ExecutionStatus = FlowStatus.Succeeded;
+                        instance.SucceededAt = DateTime.UtcNow;
                         await storage.UpdateInstanceAsync(instance);
                         
                         var stage = FlowRunningStageFactory.Succeeded() ; 

@@ -13,8 +13,8 @@ public class MemoryCachedFunResolver : IFunResolver, IMemoryCachedFunResolver
 {
     private readonly IFunKindMapper _funKindMapper;
     /// <summary>
-    /// The plain Dictionary instances have no locking, so concurrent ResolveFun calls on one
-    /// resolver can race.
+    /// The plain Dictionary instances are read and written only under a lock on _cache, so
+    /// concurrent ResolveFun calls on one resolver share one step object per step id.
     /// </summary>
     private Dictionary<string, Dictionary<string, Dictionary<string, IFun>>> _cache = new Dictionary<string, Dictionary<string, Dictionary<string, IFun>>>();
     
@@ -28,50 +28,58 @@ public class MemoryCachedFunResolver : IFunResolver, IMemoryCachedFunResolver
     /// Unlike ResolveFun, this lookup never creates an entry. Any missing level returns null.
     /// </summary>
     public IFun GetExistingFun(string definitionId, string instanceId, string funId){
-        if(!_cache.TryGetValue(definitionId, out var d1)){
-            return null;
-        }
-        if(!d1.TryGetValue(instanceId, out var d2)){
-            return null;
-        }
+        lock(_cache){
+            if(!_cache.TryGetValue(definitionId, out var d1)){
+                return null;
+            }
+            if(!d1.TryGetValue(instanceId, out var d2)){
+                return null;
+            }
 
-        if(!d2.TryGetValue(funId, out var fun)){
-            return null;
-        }
+            if(!d2.TryGetValue(funId, out var fun)){
+                return null;
+            }
 
-        return fun;
+            return fun;
+        }
     }
 
     public IFun ResolveFun(FunExecutionContext ctx, FunDescriptor descriptor){
-        var definitionId = ctx.Definition.Id;
-        var instanceId = ctx.Instance.Id;
-        if(!_cache.TryGetValue(definitionId, out var d1)){
-            d1 = new Dictionary<string, Dictionary<string, IFun>>();
-            _cache[definitionId] = d1;
-        }
-        if(!d1.TryGetValue(instanceId, out var d2)){
-            d2 = new Dictionary<string, IFun>();
-            d1[instanceId] = d2;
-        }
+        lock(_cache){
+            var definitionId = ctx.Definition.Id;
+            var instanceId = ctx.Instance.Id;
+            if(!_cache.TryGetValue(definitionId, out var d1)){
+                d1 = new Dictionary<string, Dictionary<string, IFun>>();
+                _cache[definitionId] = d1;
+            }
+            if(!d1.TryGetValue(instanceId, out var d2)){
+                d2 = new Dictionary<string, IFun>();
+                d1[instanceId] = d2;
+            }
 
-        // The first call for a step id creates the object through the run's service provider.
-        // Later calls return that same object, including any state set on it.
-        if(!d2.TryGetValue(descriptor.FunIdentifier, out var existingFun)){
-            var clrType = _funKindMapper.MapFunKindToClrType(descriptor.FunKind);
-            existingFun = ActivatorUtilities.CreateInstance(ctx.FlowExecutionContext.ServiceProvider, clrType) as IFun
-                ?? throw new Exception($"{descriptor.FunKind}所映射成的类型{clrType}无法转成{nameof(IFun)}!");
-            d2[descriptor.FunIdentifier] = existingFun;
-        }
+            // The first call for a step id creates the object through the run's service provider.
+            // Later calls return that same object, including any state set on it.
+            if(!d2.TryGetValue(descriptor.FunIdentifier, out var existingFun)){
+                var clrType = _funKindMapper.MapFunKindToClrType(descriptor.FunKind);
+                existingFun = ActivatorUtilities.CreateInstance(ctx.FlowExecutionContext.ServiceProvider, clrType) as IFun
+                    ?? throw new Exception($"{descriptor.FunKind}所映射成的类型{clrType}无法转成{nameof(IFun)}!");
+                d2[descriptor.FunIdentifier] = existingFun;
+            }
 
-        return existingFun;
+            return existingFun;
+        }
     }
 
     public void Clear(){
-        _cache.Clear();
+        lock(_cache){
+            _cache.Clear();
+        }
     }
 
     public bool ClearByDefinition(string definitionId){
-        return _cache.Remove(definitionId);
+        lock(_cache){
+            return _cache.Remove(definitionId);
+        }
     }
 
     /// <summary>
@@ -79,9 +87,11 @@ public class MemoryCachedFunResolver : IFunResolver, IMemoryCachedFunResolver
     /// empty.
     /// </summary>
     public bool ClearByInstance(string definitionId, string instanceId){
-        if(!_cache.TryGetValue(definitionId, out var d1)){
-            return false;
+        lock(_cache){
+            if(!_cache.TryGetValue(definitionId, out var d1)){
+                return false;
+            }
+            return d1.Remove(instanceId);
         }
-        return d1.Remove(instanceId);
     }
 }

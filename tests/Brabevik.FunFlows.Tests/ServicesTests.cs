@@ -47,6 +47,14 @@ public class ServicesTests
         Assert.NotSame(transient.ResolveFun(Ctx(transient, one), step), transient.ResolveFun(Ctx(transient, one), step));
         cached.Clear();
         Assert.Null(cached.GetExistingFun("flow", one.Id, "a"));
+
+        // Runs resolving at the same time share the resolver: each instance still gets one object.
+        var runs = Enumerable.Range(0, 20000).Select(i => new FlowInstance { Id = "run" + i, DefinitionId = "flow" }).ToList();
+        var together = new Barrier(4);
+        var resolved = await Task.WhenAll(Enumerable.Range(0, together.ParticipantCount).Select(_ => Task.Factory.StartNew(
+            () => runs.Select(run => { together.SignalAndWait(); return cached.ResolveFun(Ctx(cached, run), step); }).ToList(), TaskCreationOptions.LongRunning)));
+        Assert.All(runs.Select((_, i) => resolved.Select(r => r[i]).Distinct()), funs => Assert.Single(funs));
+        Assert.All(runs, run => Assert.NotNull(cached.GetExistingFun("flow", run.Id, "a")));
     }
 
     [Fact]
