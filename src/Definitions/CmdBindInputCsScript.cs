@@ -8,7 +8,7 @@ namespace Brabevik.FunFlows.Definitions;
 
 public record CmdBindInputCsScript(string CsCode): ICmdBindFunInput
 {
-    public string CmdKind => "CsScript";
+    public string CmdKind => CmdBindInputKinds.CmdBindInputCsScript;
 
     /// <summary>
     /// Built once per process. Only assemblies already loaded at that point become script

@@ -240,7 +240,7 @@ namespace Brabevik.FunFlows.Flows
             }
 
             var signalValue = JToken.FromObject(subInstance.Id);
-            var r = await this.SignalCoreAsync(sp, subInstance.ParentId , "SubFlowFun", signalValue);
+            var r = await this.SignalCoreAsync(sp, subInstance.ParentId , SubFlowFun.SignalName, signalValue);
             if(r.IsError ){
                 return FSharpResultFactory.ToErrResult<IEnumerable<FlowInvocationRecord>, IFlowRunError>(r.ErrorValue);
             }

@@ -15,7 +15,7 @@ namespace Brabevik.FunFlows.Funs
         public override Task<IFunResult> ExecuteAsync(FunExecutionContext context)
         {
             // With no SignalName the step waits on "AUTO_RESUME".
-            var result = this.Suspend(context, this.SignalName ?? "AUTO_RESUME");
+            var result = this.Suspend(context, this.SignalName ?? SuspendResult.DEFAULT_SIGNAL_NAME);
             return Task.FromResult(result);
         }
 
