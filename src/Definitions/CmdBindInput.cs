@@ -56,8 +56,8 @@ namespace Brabevik.FunFlows.Definitions
         /// </summary>
         private object GetProperty(string parent, object src, string prop)
         {
-            var prop1 = src.GetType().GetProperty(prop) ?? throw new Exception($"BindInputFromFun 错误：{parent}中找不到属性{prop}");
-            return prop1.GetValue(src, null)!;
+            var propInfo = src.GetType().GetProperty(prop) ?? throw new Exception($"BindInputFromFun 错误：{parent}中找不到属性{prop}");
+            return propInfo.GetValue(src, null)!;
         }
 
     }

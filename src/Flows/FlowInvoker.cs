@@ -16,9 +16,9 @@ namespace Brabevik.FunFlows.Flows
     {
         readonly IFunInvoker _funInvoker ; 
         readonly ILogger<FlowInvoker> _logger;
-        public FlowInvoker(IFunInvoker activityInvoker, ILogger<FlowInvoker> logger)
+        public FlowInvoker(IFunInvoker funInvoker, ILogger<FlowInvoker> logger)
         {
-            _funInvoker = activityInvoker ; 
+            _funInvoker = funInvoker ; 
             _logger = logger;
         }
         public virtual async Task<FSharpResult<FlowInvocationRecord, IFlowRunError>> BeginCoreAsync(IServiceProvider sp, IFlowInstanceRepo storage, FlowDefinition definition, FlowInstance instance)

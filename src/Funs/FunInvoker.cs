@@ -65,7 +65,7 @@ public class FunInvoker : IFunInvoker{
     /// pending or blocked entries recorded, so the finished step is closed before its successors
     /// are queued.
     /// </summary>
-    private async Task HandleResultAsync(FlowExecutionContext wfCtx, FunDescriptor descriptor, IFun activity, IFunResult result){
+    private async Task HandleResultAsync(FlowExecutionContext wfCtx, FunDescriptor descriptor, IFun fun, IFunResult result){
         switch(result){
             case SuspendResult suspend:
                 if(suspend.FunDescriptor == null){
@@ -74,14 +74,14 @@ public class FunInvoker : IFunInvoker{
                 // A step that suspends itself is not exited, so it stays alive to be resumed.
                 // Suspending a different step exits the current one.
                 if(suspend.FunDescriptor.FunIdentifier != descriptor.FunIdentifier){
-                    await descriptor.ExitAsync(wfCtx.Instance, activity);
+                    await descriptor.ExitAsync(wfCtx.Instance, fun);
                 }
                 wfCtx.Instance.BlockFun(suspend.FunDescriptor, suspend.SignalName, suspend.CacheFunDescriptor);
                 _logger.LogInformation("【流程推进】【Fun挂起】FunId={funId},FunName={descriptorName},等待信号={signalName}。流程=({defName}, Id={instId})",
                     suspend.FunDescriptor.FunIdentifier, suspend.FunDescriptor.DisplayName, suspend.SignalName, wfCtx.Definition.DisplayName, wfCtx.Instance.Id);
                 break;
             case NextResult next:
-                await descriptor.ExitAsync(wfCtx.Instance, activity);
+                await descriptor.ExitAsync(wfCtx.Instance, fun);
                 // No matching transition gives an empty Targets list. Nothing is pushed then, and
                 // the step is exited with no successor.
                 if(next.Targets != null && next.Targets.Count > 0){ 
@@ -91,7 +91,7 @@ public class FunInvoker : IFunInvoker{
                 }
                 break;
             case GotoResult c:
-                await descriptor.ExitAsync(wfCtx.Instance, activity);
+                await descriptor.ExitAsync(wfCtx.Instance, fun);
                 // A null Descriptor still exits the current step but queues nothing.
                 if(c.Descriptor != null){
                     wfCtx.Instance.PushPending(c.Descriptor, c.CacheFunDescriptor);
@@ -101,7 +101,7 @@ public class FunInvoker : IFunInvoker{
                 break;
 
             case RecurResult recur:
-                await descriptor.ExitAsync(wfCtx.Instance, activity);
+                await descriptor.ExitAsync(wfCtx.Instance, fun);
                 wfCtx.Instance.PushPending(recur.FunDescriptor, recur.CacheFunDescriptor);
                 _logger.LogInformation("【流程推进】【Fun递归】：FunId={funId},Name={descriptorName}。流程=({defName}, Id={instId})",
                     descriptor.FunIdentifier, descriptor.DisplayName, wfCtx.Definition.DisplayName, wfCtx.Instance.Id);
