@@ -32,19 +32,17 @@ namespace Brabevik.FunFlows.Definitions
         private object GetSubPropByPath(object src, string[] paths)
         {
             object currObj = src;
-            int pathIdx = 0;
             string prevProp = string.Empty;
             for (int i = 0; i < paths.Length; i++)
             {
                 var propName = paths[i];
                 if (currObj == null)
                 {
-                    var failPath = paths.Take(pathIdx);
+                    var failPath = paths.Take(i);
                     throw new Exception($"BindInputFromFun 错误：{string.Join(".", failPath)}为 null! 无法继续获取深层属性: {propName}");
                 }
                 currObj = GetProperty(prevProp, currObj, propName);
 
-                pathIdx++;
                 prevProp = propName;
             }
             return currObj;

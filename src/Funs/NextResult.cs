@@ -23,8 +23,7 @@ public sealed class NextResult : IFunResult
 
         // Targets follow the order of the conditions, then the order of the definition. A
         // duplicate condition, such as ["a","a"], returns its targets twice.
-        var transes = conditions.SelectMany(c => def.Trans.Where(t => t != null && t.SourceId == Source.FunIdentifier && t.Condition == c).ToList()).ToList();
-        Transitions = transes;
+        Transitions = conditions.SelectMany(c => def.Trans.Where(t => t != null && t.SourceId == Source.FunIdentifier && t.Condition == c).ToList()).ToList();
         // A transition whose target id is not among the definition's steps throws here, when the
         // result is built.
         Targets = Transitions.Where(t => t != null)

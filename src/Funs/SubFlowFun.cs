@@ -74,7 +74,6 @@ public class SubFlowFun : FunBase
 
     public override Task<IFunResult> ResumeAsync(FunExecutionContext context)
     {
-        var def = context.Definition;
         var instance = context.Instance;
         var subInstanceId = context.SignalValue?.ToObject<string>();
         if(string.IsNullOrEmpty(subInstanceId)){

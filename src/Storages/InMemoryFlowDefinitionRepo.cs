@@ -44,7 +44,6 @@ public class InMemoryFlowDefinitionRepo : IFlowDefinitionRepo
 			.OrderByDescending(i => i.CreatedAt)
 			.Skip(skip)
 			.Take(take)
-			.OfType<FlowDefinition>()
 			.ToList();
 		return Task.FromResult((IList<FlowDefinition>)result);
 	}
