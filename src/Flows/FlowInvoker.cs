@@ -211,8 +211,8 @@ namespace Brabevik.FunFlows.Flows
                 let subDefinitionId = subInstance.DefinitionId
                 from subDefinition in definitionRepo.GetByIdAsync(subDefinitionId)
                     .MapNullableToResult<FlowDefinition, IFlowRunError>(()=> new FlowErr_RuntimeErr(subInstanceId, $"子流程定义不存在(定义id={subDefinitionId})"))
-                from records2 in this.StartSubFlowAsync(sp, subDefinition, subInstance, sc)
-                let list = records.Concat(records2)
+                from subRecords in this.StartSubFlowAsync(sp, subDefinition, subInstance, sc)
+                let list = records.Concat(subRecords)
                 select list);
         }
         async Task<FSharpResult<IEnumerable<FlowInvocationRecord>, IFlowRunError>> StartSubFlowAsync(IServiceProvider sp, FlowDefinition subDefinition, FlowInstance subInstance, IFlowRunningStage.SubCallingStage sc){            
@@ -233,10 +233,10 @@ namespace Brabevik.FunFlows.Flows
         /// </summary>
         protected virtual async Task<FSharpResult<IEnumerable<FlowInvocationRecord>, IFlowRunError>> HandleSucceededStateAsync(IServiceProvider sp, FlowInvocationRecord record, FlowInstance subInstance)
         {
-            var records1 = new List<FlowInvocationRecord>{record} ; 
+            var ownRecords = new List<FlowInvocationRecord>{record} ; 
             // is sub invoke
             if(!subInstance.HasParent()){
-                return FSharpResultFactory.ToOkResult<IEnumerable<FlowInvocationRecord>, IFlowRunError>(records1);
+                return FSharpResultFactory.ToOkResult<IEnumerable<FlowInvocationRecord>, IFlowRunError>(ownRecords);
             }
 
             var signalValue = JToken.FromObject(subInstance.Id);
@@ -245,13 +245,13 @@ namespace Brabevik.FunFlows.Flows
                 return FSharpResultFactory.ToErrResult<IEnumerable<FlowInvocationRecord>, IFlowRunError>(r.ErrorValue);
             }
             var parentRecord = r.ResultValue;
-            var records2 = await this.HandleInvocationRecordAsync(sp, parentRecord);
+            var parentRecords = await this.HandleInvocationRecordAsync(sp, parentRecord);
             // An error from handling the parent is passed back and the child's own record is
             // dropped from the result.
-            if(records2.IsError){
-                return FSharpResultFactory.ToErrResult<IEnumerable<FlowInvocationRecord>, IFlowRunError>(records2.ErrorValue);
+            if(parentRecords.IsError){
+                return FSharpResultFactory.ToErrResult<IEnumerable<FlowInvocationRecord>, IFlowRunError>(parentRecords.ErrorValue);
             }
-            var records = records1.Concat(records2.ResultValue);
+            var records = ownRecords.Concat(parentRecords.ResultValue);
             return FSharpResultFactory.ToOkResult<IEnumerable<FlowInvocationRecord>, IFlowRunError>(records);
         }
 
