@@ -29,14 +29,14 @@ public class MemoryCachedFunResolver : IFunResolver, IMemoryCachedFunResolver
     /// </summary>
     public IFun GetExistingFun(string definitionId, string instanceId, string funId){
         lock(_cache){
-            if(!_cache.TryGetValue(definitionId, out var d1)){
+            if(!_cache.TryGetValue(definitionId, out var byInstance)){
                 return null;
             }
-            if(!d1.TryGetValue(instanceId, out var d2)){
+            if(!byInstance.TryGetValue(instanceId, out var byFunId)){
                 return null;
             }
 
-            if(!d2.TryGetValue(funId, out var fun)){
+            if(!byFunId.TryGetValue(funId, out var fun)){
                 return null;
             }
 
@@ -48,22 +48,22 @@ public class MemoryCachedFunResolver : IFunResolver, IMemoryCachedFunResolver
         lock(_cache){
             var definitionId = ctx.Definition.Id;
             var instanceId = ctx.Instance.Id;
-            if(!_cache.TryGetValue(definitionId, out var d1)){
-                d1 = new Dictionary<string, Dictionary<string, IFun>>();
-                _cache[definitionId] = d1;
+            if(!_cache.TryGetValue(definitionId, out var byInstance)){
+                byInstance = new Dictionary<string, Dictionary<string, IFun>>();
+                _cache[definitionId] = byInstance;
             }
-            if(!d1.TryGetValue(instanceId, out var d2)){
-                d2 = new Dictionary<string, IFun>();
-                d1[instanceId] = d2;
+            if(!byInstance.TryGetValue(instanceId, out var byFunId)){
+                byFunId = new Dictionary<string, IFun>();
+                byInstance[instanceId] = byFunId;
             }
 
             // The first call for a step id creates the object through the run's service provider.
             // Later calls return that same object, including any state set on it.
-            if(!d2.TryGetValue(descriptor.FunIdentifier, out var existingFun)){
+            if(!byFunId.TryGetValue(descriptor.FunIdentifier, out var existingFun)){
                 var clrType = _funKindMapper.MapFunKindToClrType(descriptor.FunKind);
                 existingFun = ActivatorUtilities.CreateInstance(ctx.FlowExecutionContext.ServiceProvider, clrType) as IFun
                     ?? throw new Exception($"{descriptor.FunKind}所映射成的类型{clrType}无法转成{nameof(IFun)}!");
-                d2[descriptor.FunIdentifier] = existingFun;
+                byFunId[descriptor.FunIdentifier] = existingFun;
             }
 
             return existingFun;
@@ -88,10 +88,10 @@ public class MemoryCachedFunResolver : IFunResolver, IMemoryCachedFunResolver
     /// </summary>
     public bool ClearByInstance(string definitionId, string instanceId){
         lock(_cache){
-            if(!_cache.TryGetValue(definitionId, out var d1)){
+            if(!_cache.TryGetValue(definitionId, out var byInstance)){
                 return false;
             }
-            return d1.Remove(instanceId);
+            return byInstance.Remove(instanceId);
         }
     }
 }
